@@ -180,7 +180,7 @@ namespace LogoAppPacker
             Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.CreateNoWindow = true;
-            startInfo.FileName = msBuildToolsPath + @"\MSBuild.exe ";
+            startInfo.FileName = msBuildToolsPath + @"\MSBuild.exe";
             startInfo.Arguments = "\"" + solutionFile + "\"" + " /p:Configuration=Release";
             process.StartInfo = startInfo;
             process.StartInfo.UseShellExecute = false;
