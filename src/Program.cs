@@ -187,9 +187,10 @@ namespace LogoAppPacker
             process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.RedirectStandardError = true;
             process.Start();
+            process.BeginErrorReadLine();
 
-            // Standard output is read to the end before WaitForExit so a full output pipe cannot
-            // block MSBuild while this process waits for it.
+            // Standard error is read in the background and standard output to the end before
+            // WaitForExit, so neither full pipe can block MSBuild while this process waits for it.
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             // A non-zero exit throws with MSBuild's standard output, which stops all later steps.

@@ -16,7 +16,7 @@ namespace LogoAppPacker.Tests
             var root = CopyExample();
 
             string output;
-            Assert.True(RunPacker(root, "2.3.4", out output) == 0, output);
+            Assert.True(RunPacker(root, Path.Combine(_repoPath, "stubs"), "2.3.4", out output) == 0, output);
 
             foreach (var project in new string[] { "NAF.Plugin", "NAF.Plugin.UI", "LogoAppFor2017", "LogoAppFor2017.Runner" })
             {
@@ -47,11 +47,26 @@ namespace LogoAppPacker.Tests
                 File.WriteAllText(Path.Combine(root, file), content);
 
             string output;
-            Assert.NotEqual(0, RunPacker(root, "2.3.4", out output));
+            Assert.NotEqual(0, RunPacker(root, Path.Combine(_repoPath, "stubs"), "2.3.4", out output));
             Assert.Contains(message, output);
             if (content != null)
                 Assert.Contains("Broken.cs", output);
             Assert.Equal(new string[] { Path.Combine(root, "_RELEASE", "Version_1_0_0.txt") }, Directory.GetFiles(Path.Combine(root, "_RELEASE")));
+        }
+
+        [Fact]
+        public void PacksWhileTheBuildToolFillsItsErrorOutput()
+        {
+            var root = CopyExample();
+            // The tool writes more to its error output than a pipe holds, then builds as the stub does.
+            var toolsPath = Path.Combine(root, "tools");
+            Directory.CreateDirectory(toolsPath);
+            File.WriteAllText(Path.Combine(toolsPath, "MSBuild.exe"), string.Format("#!/bin/sh\nyes warning | head -n 100000 >&2\nexec \"{0}\" \"$@\"\n", Path.Combine(_repoPath, "stubs", "MSBuild.exe")));
+            Process.Start("chmod", "+x \"" + Path.Combine(toolsPath, "MSBuild.exe") + "\"").WaitForExit();
+
+            string output;
+            Assert.True(RunPacker(root, toolsPath, "2.3.4", out output) == 0, output);
+            Assert.True(File.Exists(Path.Combine(root, "_RELEASE", "Version_2_3_4.txt")));
         }
 
         private static string CopyExample()
@@ -71,11 +86,11 @@ namespace LogoAppPacker.Tests
 
         /// <summary>
         /// Runs the built exe as a user does, from the packer's folder beside the projects, with
-        /// stubs as the MSBuild folder.
+        /// the given MSBuild folder. A run that has not ended in three minutes is killed and fails.
         /// </summary>
-        private static int RunPacker(string root, string version, out string output)
+        private static int RunPacker(string root, string msBuildToolsPath, string version, out string output)
         {
-            var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogoAppPacker.exe"), Path.Combine(_repoPath, "stubs"), version));
+            var startInfo = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" {2}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogoAppPacker.exe"), msBuildToolsPath, version));
             startInfo.WorkingDirectory = Path.Combine(root, "LogoAppPacker");
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
@@ -84,8 +99,14 @@ namespace LogoAppPacker.Tests
             using (var process = Process.Start(startInfo))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
-                process.WaitForExit();
+                var standardOutput = process.StandardOutput.ReadToEndAsync();
+                if (!process.WaitForExit(180000))
+                {
+                    process.Kill();
+                    output = "The packer did not end in three minutes.";
+                    return -1;
+                }
+                output = standardOutput.Result + error.Result;
                 return process.ExitCode;
             }
         }
