@@ -193,8 +193,10 @@ namespace LogoAppPacker
             // WaitForExit, so neither full pipe can block MSBuild while this process waits for it.
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            int exitCode = process.ExitCode;
+            process.Dispose();
             // A non-zero exit throws with MSBuild's standard output, which stops all later steps.
-            if (process.ExitCode != 0)
+            if (exitCode != 0)
             {
                 throw new Exception(string.Format("Build Error {0} project build failed Details {1}", projectName, output));
             }
