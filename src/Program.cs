@@ -121,8 +121,8 @@ namespace LogoAppPacker
                         {
                             // For version 1.2.3 this writes [assembly:
                             // AssemblyInformationalVersion("LogoApp 1.2.3")].
-                            var productVersion = string.Format("[assembly: AssemblyInformationalVersion(\"LogoApp {0}\")]", _productVersion);
-                            fileContents.Add(productVersion);
+                            var versionLine = string.Format("[assembly: AssemblyInformationalVersion(\"LogoApp {0}\")]", _productVersion);
+                            fileContents.Add(versionLine);
                         }
                         else
                         {
@@ -157,8 +157,8 @@ namespace LogoAppPacker
                         // and Publisher values.
                         if (line.Contains("<Identity Id=\"81F0C0C3-29B2-48A9-B9DA-8561890DFC82\" Version="))
                         {
-                            var productVersion = string.Format("    <Identity Id=\"81F0C0C3-29B2-48A9-B9DA-8561890DFC82\" Version=\"{0}\" Language=\"en-US\" Publisher=\"Contoso Software\" />", _productVersion);
-                            fileContents.Add(productVersion);
+                            var versionLine = string.Format("    <Identity Id=\"81F0C0C3-29B2-48A9-B9DA-8561890DFC82\" Version=\"{0}\" Language=\"en-US\" Publisher=\"Contoso Software\" />", _productVersion);
+                            fileContents.Add(versionLine);
                         }
                         else
                         {
