@@ -94,9 +94,9 @@ namespace LogoAppPacker
         {
             // Reads ProductVersion from VersionInfo.json in the current directory. An empty value
             // throws.
-            var jsonData = File.ReadAllText("VersionInfo.json");
-            var dataJson = JsonConvert.DeserializeObject<JObject>(jsonData);
-            _productVersion = dataJson["ProductVersion"].ToString();
+            var jsonText = File.ReadAllText("VersionInfo.json");
+            var versionInfo = JsonConvert.DeserializeObject<JObject>(jsonText);
+            _productVersion = versionInfo["ProductVersion"].ToString();
 
             if (string.IsNullOrEmpty(_productVersion))
             {
