@@ -175,13 +175,13 @@ namespace LogoAppPacker
             }
         }
 
-        public static void BuildProject(string msBuildToolsPath, string solutionFile, string projectName)
+        public static void BuildProject(string msBuildToolsPath, string csProjPath, string projectName)
         {
             Process process = new Process();
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.CreateNoWindow = true;
             startInfo.FileName = msBuildToolsPath + @"\MSBuild.exe";
-            startInfo.Arguments = "\"" + solutionFile + "\"" + " /p:Configuration=Release";
+            startInfo.Arguments = "\"" + csProjPath + "\"" + " /p:Configuration=Release";
             process.StartInfo = startInfo;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
